@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Drawing;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Pelsalio
@@ -13,17 +15,24 @@ namespace Pelsalio
     internal class JanelaInstalador : Form
     {
         private readonly TelaWebInstalador tela;
+        private readonly Baixador baixador = new Baixador();
 
         /// <summary>The game folder is the folder of the running exe.</summary>
         internal string PastaJogo = Path.GetDirectoryName(typeof(JanelaInstalador).Assembly.Location);
 
-        private volatile bool ocupado;
+        /// <summary>The download server: the setting BaseUrl, or Baixador.Base when it is empty.</summary>
+        internal string BaseUrl = ConfigurationManager.AppSettings["BaseUrl"];
+
+        private volatile bool ocupado, pausado;
 
         public JanelaInstalador()
         {
             Text = "Pelsalio - Instalador";
             ClientSize = new Size(960, 600);
             tela = new TelaWebInstalador(AoComando);
+            baixador.Cancelado = () => pausado;
+            baixador.Verificando = (prontos, total, arquivo) => MandaAndamento("verificando", prontos, total, arquivo);
+            baixador.Progresso = (prontos, total, arquivo) => MandaAndamento("progresso", prontos, total, arquivo);
             Load += async (o, e) =>
             {
                 if (await tela.Inicia(this, Programa.PastaUi, Programa.PastaDados)) return;
@@ -41,7 +50,74 @@ namespace Pelsalio
                 case "pronto":
                     MandaEstado();
                     break;
+                case "instalar":
+                    if (ocupado) break;
+                    ocupado = true;
+                    pausado = false;
+                    new Thread(Instala) { IsBackground = true }.Start();
+                    break;
+                case "pausar":
+                    pausado = true;
+                    break;
             }
+        }
+
+        /// <summary>
+        /// Installs or updates the game on a worker thread. A pause is seen after the step under
+        /// way, and the .part files let the next run resume.
+        /// </summary>
+        private void Instala()
+        {
+            Dictionary<string, object> fim;
+            try
+            {
+                string baseUrl = Baixador.NormalizaBase(BaseUrl);
+                baixador.BaseUrl = baseUrl;
+                baixador.ArquivoProprio = Path.GetFileName(typeof(JanelaInstalador).Assembly.Location);
+                ListaDoJogo lista = Baixador.BaixarLista(baseUrl);
+                ListaDoJogo listaPt = Baixador.BaixarLista(baseUrl + "pt/");
+                if (pausado) throw new OperationCanceledException();
+
+                lista = Idioma272.PreparaListaBase(PastaJogo, lista, listaPt);
+                string arquivoCache = Path.Combine(PastaJogo, CacheHashes.NomeArquivo);
+                CacheHashes cache = CacheHashes.Ler(arquivoCache);
+                int atualizados = baixador.Atualizar(lista, PastaJogo, cache);
+                if (pausado) throw new OperationCanceledException();
+
+                List<ArquivoDoJogo> aplicados = Baixador.AplicaNovos(PastaJogo, baixador.Pendentes, baixador.ArquivoProprio, cache);
+                foreach (ArquivoDoJogo arquivo in aplicados) baixador.JaTrocados.Add(arquivo.sha256);
+                if (cache.Alterado) cache.Gravar(arquivoCache);
+
+                ListaDoJogo pacotePt = Idioma272.NormalizaListaPt(listaPt);
+                if (pacotePt != null) baixador.Baixar(pacotePt, Path.Combine(Path.Combine(PastaJogo, "idiomas"), "pt"));
+                int copiados = Idioma272.Aplica(PastaJogo, Idioma272.Ler(Programa.PastaDados));
+                fim = new Dictionary<string, object> {
+                    { "tipo", "fim" },
+                    { "versao", lista.versao },
+                    { "atualizados", atualizados },
+                    { "aplicados", aplicados.Count },
+                    { "ignorados", baixador.Ignorados.Count },
+                    { "copiados", copiados },
+                    { "falhas", new List<string>(baixador.Falhas) } };
+            }
+            catch (OperationCanceledException)
+            {
+                fim = new Dictionary<string, object> { { "tipo", "pausado" } };
+            }
+            catch (Exception ex)
+            {
+                fim = new Dictionary<string, object> { { "tipo", "erro" }, { "mensagem", ex.Message } };
+            }
+            // Cleared before the last message, so the page may start another run as soon as it
+            // sees it.
+            ocupado = false;
+            Manda(fim);
+        }
+
+        private void MandaAndamento(string tipo, long prontos, long total, string arquivo)
+        {
+            Manda(new Dictionary<string, object> {
+                { "tipo", tipo }, { "prontos", prontos }, { "total", total }, { "arquivo", arquivo } });
         }
 
         private void MandaEstado()

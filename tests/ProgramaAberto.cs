@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -40,6 +42,43 @@ namespace Pelsalio.Tests
             }));
         }
 
+        /// <summary>Writes a file under the folder, making its folders, and returns its path.</summary>
+        public static string Escreve(string pasta, string caminho, byte[] conteudo)
+        {
+            string arquivo = Path.Combine(pasta, caminho);
+            Directory.CreateDirectory(Path.GetDirectoryName(arquivo));
+            File.WriteAllBytes(arquivo, conteudo);
+            return arquivo;
+        }
+
+        /// <summary>
+        /// Starts stubs/ServidorJogo on a free loopback port, serving the two folders, and returns
+        /// its base URL once it answers.
+        /// </summary>
+        public static string IniciaServidor(string pasta, string pastaPt)
+        {
+            string porta = PortaLivre().ToString();
+            new Thread(() => Assembly.Load("ServidorJogo").EntryPoint.Invoke(null, new object[] { new[] { porta, pasta, pastaPt } }))
+                { IsBackground = true }.Start();
+            string url = "http://127.0.0.1:" + porta + "/";
+            Espera(() =>
+            {
+                try { return Baixador.BaixarLista(url) != null; }
+                catch (System.Net.WebException) { return false; }
+            });
+            return url;
+        }
+
+        /// <summary>A loopback port that nothing listens on.</summary>
+        public static int PortaLivre()
+        {
+            TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
+            livre.Start();
+            int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+            livre.Stop();
+            return porta;
+        }
+
         public static string PastaTemporaria()
         {
             string pasta = Path.Combine(Path.GetTempPath(), "pelsalio-teste-" + Guid.NewGuid().ToString("N"));
@@ -49,17 +88,31 @@ namespace Pelsalio.Tests
 
         public T Na<T>(Func<T> f) { return (T)Janela.Invoke(f); }
 
-        public string Log { get { return Na(() => log.Text); } }
+        public void Na(Action a) { Janela.Invoke(a); }
 
-        /// <summary>Types the text into the stand-in's box and presses Enter.</summary>
-        public void Digita(string json)
+        /// <summary>Points the window at a game folder and a server, as the exe's folder and the BaseUrl setting do.</summary>
+        public void Usa(string pastaJogo, string baseUrl)
         {
             Na(() =>
             {
-                caixa.Text = json;
-                typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(caixa, new object[] { new KeyEventArgs(Keys.Enter) });
-                return 0;
+                Janela.PastaJogo = pastaJogo;
+                Janela.BaseUrl = baseUrl;
+            });
+        }
+
+        public string Log { get { return Na(() => log.Text); } }
+
+        /// <summary>Types each text into the stand-in's box and presses Enter, all in one go.</summary>
+        public void Digita(params string[] jsons)
+        {
+            Na(() =>
+            {
+                foreach (string json in jsons)
+                {
+                    caixa.Text = json;
+                    typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(caixa, new object[] { new KeyEventArgs(Keys.Enter) });
+                }
             });
         }
 
@@ -85,7 +138,7 @@ namespace Pelsalio.Tests
 
         public void Dispose()
         {
-            Na(() => { Janela.Close(); return 0; });
+            Na(() => Janela.Close());
             thread.Join(10000);
         }
     }
