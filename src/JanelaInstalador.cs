@@ -59,7 +59,23 @@ namespace Pelsalio
                 case "pausar":
                     pausado = true;
                     break;
+                case "idioma-pt":
+                case "idioma-en":
+                    EscolheIdioma(tipo.Substring("idioma-".Length));
+                    break;
             }
+        }
+
+        /// <summary>
+        /// The choice is kept at once. It is applied now unless an install is running or the
+        /// Portuguese pack has not come yet; the end of the next install applies it otherwise.
+        /// </summary>
+        private void EscolheIdioma(string idioma)
+        {
+            Idioma272.Salvar(Programa.PastaDados, idioma);
+            Idioma272.SalvarEspelho(PastaJogo, idioma);
+            if (!ocupado && (idioma == "en" || Idioma272.TemPacotePt(PastaJogo))) Idioma272.Aplica(PastaJogo, idioma);
+            MandaEstado();
         }
 
         /// <summary>
