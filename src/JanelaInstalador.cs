@@ -30,6 +30,7 @@ namespace Pelsalio
             Text = "Pelsalio - Instalador";
             ClientSize = new Size(960, 600);
             tela = new TelaWebInstalador(AoComando);
+            baixador.ArquivoProprio = Path.GetFileName(typeof(JanelaInstalador).Assembly.Location);
             baixador.Cancelado = () => pausado;
             baixador.Verificando = (prontos, total, arquivo) => MandaAndamento("verificando", prontos, total, arquivo);
             baixador.Progresso = (prontos, total, arquivo) => MandaAndamento("progresso", prontos, total, arquivo);
@@ -89,7 +90,6 @@ namespace Pelsalio
             {
                 string baseUrl = Baixador.NormalizaBase(BaseUrl);
                 baixador.BaseUrl = baseUrl;
-                baixador.ArquivoProprio = Path.GetFileName(typeof(JanelaInstalador).Assembly.Location);
                 ListaDoJogo lista = Baixador.BaixarLista(baseUrl);
                 ListaDoJogo listaPt = Baixador.BaixarLista(baseUrl + "pt/");
                 if (pausado) throw new OperationCanceledException();
