@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Xunit;
 
 namespace Pelsalio.Tests
@@ -12,7 +11,7 @@ namespace Pelsalio.Tests
     {
         static ArquivoDoJogo Entrada(string caminho, string conteudo)
         {
-            string arquivo = ProgramaAberto.Escreve(ProgramaAberto.PastaTemporaria(), "x", Encoding.UTF8.GetBytes(conteudo));
+            string arquivo = ProgramaAberto.Escreve(ProgramaAberto.PastaTemporaria(), "x", conteudo);
             return new ArquivoDoJogo { caminho = caminho, tamanho = conteudo.Length, sha256 = Baixador.Sha256(arquivo) };
         }
 
@@ -41,7 +40,7 @@ namespace Pelsalio.Tests
         public void ArquivoAusenteOuComDefeitoFicaEmFalhasDepoisDasTentativas()
         {
             string servidor = ProgramaAberto.PastaTemporaria(), jogo = ProgramaAberto.PastaTemporaria();
-            ProgramaAberto.Escreve(servidor, "a.txt", Encoding.UTF8.GetBytes("conteudo a"));
+            ProgramaAberto.Escreve(servidor, "a.txt", "conteudo a");
             string url = ProgramaAberto.IniciaServidor(servidor, servidor);
             ArquivoDoJogo ruim = Entrada("ruim.txt", "conteudo a");
             ruim.tamanho = 99;
@@ -61,7 +60,7 @@ namespace Pelsalio.Tests
         public void CacheReusaOHashAteOArquivoMudar()
         {
             string pasta = ProgramaAberto.PastaTemporaria();
-            string arquivo = ProgramaAberto.Escreve(pasta, "dados/a.pak", Encoding.UTF8.GetBytes("aaaa"));
+            string arquivo = ProgramaAberto.Escreve(pasta, "dados/a.pak", "aaaa");
             string arquivoCache = Path.Combine(pasta, CacheHashes.NomeArquivo);
             DateTime data = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             File.SetLastWriteTimeUtc(arquivo, data);
@@ -81,10 +80,10 @@ namespace Pelsalio.Tests
         public void ProprioArquivoFicaComoNovoEAplicaNovosOTrocaPorUltimo()
         {
             string servidor = ProgramaAberto.PastaTemporaria(), jogo = ProgramaAberto.PastaTemporaria();
-            ProgramaAberto.Escreve(servidor, "Pelsalio.exe", Encoding.UTF8.GetBytes("novo"));
-            ProgramaAberto.Escreve(jogo, "Pelsalio.exe", Encoding.UTF8.GetBytes("velho"));
-            ProgramaAberto.Escreve(jogo, "dados/b.txt", Encoding.UTF8.GetBytes("b velho"));
-            ProgramaAberto.Escreve(jogo, "dados/b.txt.novo", Encoding.UTF8.GetBytes("b novo"));
+            ProgramaAberto.Escreve(servidor, "Pelsalio.exe", "novo");
+            ProgramaAberto.Escreve(jogo, "Pelsalio.exe", "velho");
+            ProgramaAberto.Escreve(jogo, "dados/b.txt", "b velho");
+            ProgramaAberto.Escreve(jogo, "dados/b.txt.novo", "b novo");
             string url = ProgramaAberto.IniciaServidor(servidor, servidor);
             var baixador = new Baixador { BaseUrl = url, ArquivoProprio = "Pelsalio.exe" };
             CacheHashes cache = CacheHashes.Ler(Path.Combine(jogo, CacheHashes.NomeArquivo));
@@ -113,8 +112,8 @@ namespace Pelsalio.Tests
         public void PreparaListaBaseMandaOsArquivosDoPacoteParaIdiomasEn()
         {
             string jogo = ProgramaAberto.PastaTemporaria();
-            ProgramaAberto.Escreve(jogo, "dados/textos.txt", Encoding.UTF8.GetBytes("textos en"));
-            ProgramaAberto.Escreve(jogo, "pelsalio_ui/interfaces.ini", Encoding.UTF8.GetBytes("idioma=pt"));
+            ProgramaAberto.Escreve(jogo, "dados/textos.txt", "textos en");
+            ProgramaAberto.Escreve(jogo, "pelsalio_ui/interfaces.ini", "idioma=pt");
             var lista = new ListaDoJogo { versao = "1", arquivos = new List<ArquivoDoJogo> {
                 Entrada("Jogo.exe", "jogo"), Entrada("dados/textos.txt", "textos en"), Entrada("pelsalio_ui/interfaces.ini", "idioma=en") } };
             var listaPt = new ListaDoJogo { versao = "1", arquivos = new List<ArquivoDoJogo> { Entrada("idiomas/pt/dados/textos.txt", "textos pt") } };

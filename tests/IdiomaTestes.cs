@@ -8,21 +8,16 @@ namespace Pelsalio.Tests
     {
         static string Le(string pasta, string caminho) { return File.ReadAllText(Path.Combine(pasta, caminho)); }
 
-        static void Escreve(string pasta, string caminho, string texto)
-        {
-            ProgramaAberto.Escreve(pasta, caminho, System.Text.Encoding.UTF8.GetBytes(texto));
-        }
-
         [Fact]
         public void EscolherPtDepoisEnTrocaOsArquivosOIniEOIdiomaSalvo()
         {
             string jogo = ProgramaAberto.PastaTemporaria();
-            Escreve(jogo, "dados/textos.txt", "textos en");
-            Escreve(jogo, "pelsalio272_pt.tsv", Idioma272.TSV_EN_PADRAO);
-            Escreve(jogo, "pelsalio_ui/interfaces.ini", "[geral]\nidioma=en\n");
-            Escreve(jogo, "idiomas/en/dados/textos.txt", "textos en");
-            Escreve(jogo, "idiomas/pt/dados/textos.txt", "textos pt");
-            Escreve(jogo, "idiomas/pt/pelsalio272_pt.tsv", "id\tpt\n1\tola\n");
+            ProgramaAberto.Escreve(jogo, "dados/textos.txt", "textos en");
+            ProgramaAberto.Escreve(jogo, "pelsalio272_pt.tsv", Idioma272.TSV_EN_PADRAO);
+            ProgramaAberto.Escreve(jogo, "pelsalio_ui/interfaces.ini", "[geral]\nidioma=en\n");
+            ProgramaAberto.Escreve(jogo, "idiomas/en/dados/textos.txt", "textos en");
+            ProgramaAberto.Escreve(jogo, "idiomas/pt/dados/textos.txt", "textos pt");
+            ProgramaAberto.Escreve(jogo, "idiomas/pt/pelsalio272_pt.tsv", "id\tpt\n1\tola\n");
             using (var programa = new ProgramaAberto())
             {
                 string dados = Path.Combine(programa.Dados, "PELSALIO272");
@@ -47,9 +42,9 @@ namespace Pelsalio.Tests
         public void IniPerdeOsAjustesDeTesteETemAChaveIdiomaTrocadaOuAcrescentada()
         {
             string jogo = ProgramaAberto.PastaTemporaria();
-            Escreve(jogo, "pelsalio_ui/interfaces.ini",
+            ProgramaAberto.Escreve(jogo, "pelsalio_ui/interfaces.ini",
                 "[geral]\ncano=1\nidiomaX=1\n idioma = en\nsempre=1\nvolume=5\n[teste]\nmodo=1\n[video]\nlargura=800\n");
-            Escreve(jogo, "interfaces.ini", "[geral]\nvolume=5\n");
+            ProgramaAberto.Escreve(jogo, "interfaces.ini", "[geral]\nvolume=5\n");
 
             Idioma272.Aplica(jogo, "pt");
 
@@ -62,10 +57,10 @@ namespace Pelsalio.Tests
         public void PortuguesGuardaACopiaInglesaAntesDeSobrescrever()
         {
             string jogo = ProgramaAberto.PastaTemporaria();
-            Escreve(jogo, "dados/textos.txt", "textos en");
-            Escreve(jogo, "pelsalio_ui/informativo.txt", "informativo en");
-            Escreve(jogo, "idiomas/pt/dados/textos.txt", "textos pt");
-            Escreve(jogo, "idiomas/pt/informativo.txt", "informativo pt");
+            ProgramaAberto.Escreve(jogo, "dados/textos.txt", "textos en");
+            ProgramaAberto.Escreve(jogo, "pelsalio_ui/informativo.txt", "informativo en");
+            ProgramaAberto.Escreve(jogo, "idiomas/pt/dados/textos.txt", "textos pt");
+            ProgramaAberto.Escreve(jogo, "idiomas/pt/informativo.txt", "informativo pt");
 
             Assert.Equal(2, Idioma272.Aplica(jogo, "pt"));
 
@@ -79,8 +74,8 @@ namespace Pelsalio.Tests
         public void TsvDoPacoteInglesNaoEhTrocadoPeloPadrao()
         {
             string jogo = ProgramaAberto.PastaTemporaria();
-            Escreve(jogo, "pelsalio272_pt.tsv", "id\tpt\n1\tola\n");
-            Escreve(jogo, "idiomas/en/pelsalio272_pt.tsv", "id\tpt\n1\thello\n");
+            ProgramaAberto.Escreve(jogo, "pelsalio272_pt.tsv", "id\tpt\n1\tola\n");
+            ProgramaAberto.Escreve(jogo, "idiomas/en/pelsalio272_pt.tsv", "id\tpt\n1\thello\n");
 
             Idioma272.Aplica(jogo, "en");
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using Xunit;
 
 namespace Pelsalio.Tests
@@ -13,9 +12,9 @@ namespace Pelsalio.Tests
         {
             string servidor = ProgramaAberto.PastaTemporaria(), servidorPt = ProgramaAberto.PastaTemporaria();
             string jogo = ProgramaAberto.PastaTemporaria();
-            ProgramaAberto.Escreve(servidor, "Jogo.exe", Encoding.UTF8.GetBytes("jogo"));
-            ProgramaAberto.Escreve(servidor, "dados/textos.txt", Encoding.UTF8.GetBytes("textos en"));
-            ProgramaAberto.Escreve(servidorPt, "dados/textos.txt", Encoding.UTF8.GetBytes("textos pt"));
+            ProgramaAberto.Escreve(servidor, "Jogo.exe", "jogo");
+            ProgramaAberto.Escreve(servidor, "dados/textos.txt", "textos en");
+            ProgramaAberto.Escreve(servidorPt, "dados/textos.txt", "textos pt");
             string url = ProgramaAberto.IniciaServidor(servidor, servidorPt);
             using (var programa = new ProgramaAberto())
             {

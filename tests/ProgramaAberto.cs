@@ -51,6 +51,11 @@ namespace Pelsalio.Tests
             return arquivo;
         }
 
+        public static string Escreve(string pasta, string caminho, string texto)
+        {
+            return Escreve(pasta, caminho, System.Text.Encoding.UTF8.GetBytes(texto));
+        }
+
         /// <summary>
         /// Starts stubs/ServidorJogo on a free loopback port, serving the two folders, and returns
         /// its base URL once it answers.
