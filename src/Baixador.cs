@@ -471,6 +471,9 @@ namespace Pelsalio
                 }
             }
 
+            // An entry of size zero downloads nothing, so its empty .part is made here.
+            if (!File.Exists(temp)) File.Create(temp).Dispose();
+
             // Size and SHA-256 are checked before replacing anything. A bad download is deleted so
             // the next attempt starts from zero.
             if (new FileInfo(temp).Length != arquivo.tamanho || !string.Equals(Sha256(temp), arquivo.sha256, StringComparison.OrdinalIgnoreCase))

@@ -15,17 +15,19 @@ namespace Pelsalio.Tests
             ProgramaAberto.Escreve(servidor, "Jogo.exe", "jogo");
             ProgramaAberto.Escreve(servidor, "dados/textos.txt", "textos en");
             ProgramaAberto.Escreve(servidorPt, "dados/textos.txt", "textos pt");
+            ProgramaAberto.Escreve(servidor, "vazio.cfg", "");
             string url = ProgramaAberto.IniciaServidor(servidor, servidorPt);
             using (var programa = new ProgramaAberto())
             {
                 programa.Usa(jogo, url);
                 programa.Digita("{\"tipo\":\"instalar\"}");
                 string fim = programa.EsperaNoLog("{\"tipo\":\"fim\"");
-                Assert.Contains("\"atualizados\":2,\"aplicados\":0,\"ignorados\":0,\"copiados\":1,\"falhas\":[]}", fim);
+                Assert.Contains("\"atualizados\":3,\"aplicados\":0,\"ignorados\":0,\"copiados\":1,\"falhas\":[]}", fim);
                 Assert.Contains("{\"tipo\":\"verificando\",\"prontos\":0,\"total\":13,\"arquivo\":\"Jogo.exe\"}", programa.Log);
                 Assert.Contains("{\"tipo\":\"progresso\",\"prontos\":13,\"total\":13,", programa.Log);
             }
             Assert.Equal("jogo", File.ReadAllText(Path.Combine(jogo, "Jogo.exe")));
+            Assert.Equal("", File.ReadAllText(Path.Combine(jogo, "vazio.cfg")));
             Assert.Equal("textos en", File.ReadAllText(Path.Combine(jogo, "idiomas", "en", "dados", "textos.txt")));
             Assert.Equal("textos pt", File.ReadAllText(Path.Combine(jogo, "idiomas", "pt", "dados", "textos.txt")));
             // Portuguese is the language chosen until the user picks another, so its pack is applied.
