@@ -16,9 +16,9 @@ namespace Pelsalio
         [STAThread]
         static void Main()
         {
-            PastaDados = System.IO.Path.Combine(
+            PastaDados = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PELSALIO272");
-            PastaUi = System.IO.Path.Combine(PastaDados, "instalador-ui");
+            PastaUi = Path.Combine(PastaDados, "instalador-ui");
             // Extraction and the resolver must come before the window is created, because the
             // window is what first loads the WebView2 assemblies.
             ExtraiRecursos();
@@ -47,7 +47,7 @@ namespace Pelsalio
                     using (var from = asm.GetManifestResourceStream(nome))
                     {
                         if (from == null) continue;
-                        var para = System.IO.Path.Combine(PastaUi, nome);
+                        var para = Path.Combine(PastaUi, nome);
                         // A file already present with the same length is kept, so a later run
                         // skips rewriting unchanged files; a changed file of equal length is not
                         // replaced.
@@ -74,7 +74,7 @@ namespace Pelsalio
                 try
                 {
                     var nome = new AssemblyName(a.Name).Name + ".dll";
-                    var caminho = System.IO.Path.Combine(PastaUi, nome);
+                    var caminho = Path.Combine(PastaUi, nome);
                     if (File.Exists(caminho)) return Assembly.LoadFrom(caminho);
                 }
                 catch { }
