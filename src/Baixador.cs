@@ -118,7 +118,7 @@ namespace Pelsalio
 
     class Baixador
     {
-        public string BaseUrl = "https://download.jogo.example/jogo/";
+        public string BaseUrl = Base;
         public const string Base = "https://download.jogo.example/jogo/";
 
         public int Tentativas = 5;
