@@ -122,22 +122,22 @@ namespace Pelsalio
             foreach (ArquivoDoJogo arq in listaBase.arquivos)
             {
                 if (arq == null || string.IsNullOrEmpty(arq.caminho)) continue;
-                string lower = arq.caminho.Replace('\\', '/').TrimStart('/');
-                if (lower.Equals("pelsalio_ui/interfaces.ini", StringComparison.OrdinalIgnoreCase))
+                string rel = arq.caminho.Replace('\\', '/').TrimStart('/');
+                if (rel.Equals("pelsalio_ui/interfaces.ini", StringComparison.OrdinalIgnoreCase))
                 {
-                    string ini = Path.Combine(pastaJogo, lower.Replace('/', Path.DirectorySeparatorChar));
+                    string ini = Path.Combine(pastaJogo, rel.Replace('/', Path.DirectorySeparatorChar));
                     // An existing interfaces.ini is left out of the update so user settings are
                     // kept.
                     if (File.Exists(ini)) continue;
                 }
-                if (!comuns.Contains(ChaveLogica(lower)))
+                if (!comuns.Contains(ChaveLogica(rel)))
                 {
                     outra.arquivos.Add(arq);
                     continue;
                 }
                 string enPath = Path.Combine(Path.Combine(Path.Combine(pastaJogo, "idiomas"), "en"),
-                    lower.Replace('/', Path.DirectorySeparatorChar));
-                string raizPath = Path.Combine(pastaJogo, lower.Replace('/', Path.DirectorySeparatorChar));
+                    rel.Replace('/', Path.DirectorySeparatorChar));
+                string raizPath = Path.Combine(pastaJogo, rel.Replace('/', Path.DirectorySeparatorChar));
                 try
                 {
                     // A root copy that still matches the English list entry is saved into
@@ -156,7 +156,7 @@ namespace Pelsalio
                 catch { }
                 outra.arquivos.Add(new ArquivoDoJogo
                 {
-                    caminho = "idiomas/en/" + lower,
+                    caminho = "idiomas/en/" + rel,
                     tamanho = arq.tamanho,
                     sha256 = arq.sha256
                 });
@@ -385,7 +385,7 @@ namespace Pelsalio
             }
             List<string> novo = new List<string>(linhas);
             novo.Add("idioma=" + lang);
-            File.WriteAllLines(caminhoIni, novo.ToArray(), new UTF8Encoding(false));
+            File.WriteAllLines(caminhoIni, novo, new UTF8Encoding(false));
         }
     }
 }
